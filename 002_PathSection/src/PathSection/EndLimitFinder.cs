@@ -150,19 +150,19 @@ internal static class EndLimitFinder
         try
         {
             if (parts.Length < 3 || !parts[0].IsLinear(tolerance * .1) ||
-                !parts[^1].IsLinear(tolerance * .1)) return false;
+                !parts[parts.Length - 1].IsLinear(tolerance * .1)) return false;
             if (automatic && (Continues(parts[0].TangentAtEnd,
                 parts[1].TangentAtStart) || Continues(
-                parts[^2].TangentAtEnd, parts[^1].TangentAtStart)))
+                parts[parts.Length - 2].TangentAtEnd, parts[parts.Length - 1].TangentAtStart)))
             {
                 // An ordinary bent path is not terminal limits just because its
                 // first and last spans are straight. Terminal helpers are
                 // discontinuous only with their adjacent modelled path part.
                 return false;
             }
-            // Range slicing copies the array, but the elements are the same curves, which the
+            // The inner spans are passed without copying; they are the same curves, which the
             // finally block disposes after the join.
-            Curve[]? joined = Curve.JoinCurves(parts[1..^1], tolerance);
+            Curve[]? joined = Curve.JoinCurves(parts.Skip(1).Take(parts.Length - 2), tolerance);
             if (joined is null) return false;
             if (joined.Length != 1)
             {
@@ -170,7 +170,7 @@ internal static class EndLimitFinder
                 return false;
             }
             rail = joined[0]; first = parts[0].DuplicateCurve();
-            second = parts[^1].DuplicateCurve();
+            second = parts[parts.Length - 1].DuplicateCurve();
             return true;
         }
         finally { foreach (var item in parts) item.Dispose(); }

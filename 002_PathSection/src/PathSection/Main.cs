@@ -9,7 +9,6 @@ using Rhino.Input;
 using Rhino.Input.Custom;
 using Rhino.PlugIns;
 using Rhino.UI;
-using CadCore.Auth;
 
 namespace PathSection
 {

@@ -229,7 +229,7 @@ internal static class MemberAccountClient
         {
             rsa.ImportCspBlob(Convert.FromBase64String(signingSession.DevicePrivateKey!));
             request.DeviceProof.Signature = Convert.ToBase64String(rsa.SignData(
-                CloudDeviceProofMessages.Auth(request), CryptoConfig.MapNameToOID("SHA256")!));
+                CloudDeviceProofMessages.Auth(request, null), CryptoConfig.MapNameToOID("SHA256")!));
         }
         var result = Send<CloudAuthResponse>(Json().Serialize(request), null, token);
         // AccountException keeps the server error code that callers filter on.

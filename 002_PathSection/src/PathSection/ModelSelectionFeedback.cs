@@ -1,4 +1,3 @@
-using CadCore.Auth;
 using System;
 using System.Collections.Generic;
 using System.Reflection;

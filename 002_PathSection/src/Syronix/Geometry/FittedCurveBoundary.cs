@@ -433,7 +433,7 @@ namespace Syronix.Geometry
                         results.Add(new CurveStraightArcBoundary(
                             arcArcParameter, interval, true,
                             left.Length + right.Length, arcArcError,
-                            curve.TangentAt(arcArcParameter), requireTouchingTangent: true));
+                            curve.TangentAt(arcArcParameter), arcToArc: true));
                     }
                     continue;
                 }
@@ -508,7 +508,7 @@ namespace Syronix.Geometry
                 results.Add(new CurveStraightArcBoundary(
                     arcParameter, interval, true,
                     lineSupport.Length + arcSupport.Length, transitionError,
-                    lineSupport.Line.UnitTangent, requireTouchingTangent: false));
+                    lineSupport.Line.UnitTangent, arcToArc: false));
             }
             return results;
 

@@ -1,0 +1,53 @@
+using System;
+using System.IO;
+using System.Xml.Linq;
+
+namespace Syronix.Settings
+{
+    /// <summary>
+    /// An XML file of command preferences beside the LPSW settings file, so
+    /// PATHSECTION_SETTINGS_DIRECTORY moves them together.
+    /// </summary>
+    internal static class PreferencesFile
+    {
+        private static string PathOf(string name) =>
+            Path.Combine(Path.GetDirectoryName(PathSection.SettingsStore.FileName), name);
+
+        /// <summary>
+        /// Null when the file is missing or unreadable, so the caller falls back to its defaults.
+        /// </summary>
+        internal static XElement Read(string name)
+        {
+            try
+            {
+                var file = PathOf(name);
+                return File.Exists(file) ? XElement.Load(file) : null;
+            }
+            catch (Exception)
+            {
+                return null;
+            }
+        }
+
+        /// <summary>
+        /// Writes a temporary file first and then replaces the old one, so a failed write leaves
+        /// the previous preferences whole.
+        /// </summary>
+        internal static void Write(string name, XElement document)
+        {
+            var file = PathOf(name);
+            Directory.CreateDirectory(Path.GetDirectoryName(file));
+            var temporary = file + ".tmp";
+            try
+            {
+                document.Save(temporary);
+                if (File.Exists(file)) File.Replace(temporary, file, null);
+                else File.Move(temporary, file);
+            }
+            finally
+            {
+                if (File.Exists(temporary)) File.Delete(temporary);
+            }
+        }
+    }
+}
