@@ -209,7 +209,8 @@ namespace Rhino.Geometry
         {
             if (inputLoop == null || !inputLoop.IsClosed || !inputLoop.TryGetPlane(out var plane, tolerance)) return null;
             var loop = inputLoop.DuplicateCurve();
-            if (PlanarFace.SignedArea(plane, loop) < 0) loop.Reverse();
+            // The face normal follows the loop's direction, counter-clockwise about it.
+            if (PlanarFace.SignedArea(plane, loop) < 0) plane = new Plane(plane.Origin, plane.XAxis, -plane.YAxis);
             var face = new PlanarFace(plane, loop);
             return face.Area > tolerance * tolerance ? new[] { new Brep(new[] { face }) } : null;
         }

@@ -77,9 +77,10 @@ namespace CadShared
             if (preferred != null) Validate(preferred);
             string directory = DirectoryPath;
             string path = Path.Combine(directory, "device-v1.dat");
-            // The mutex is per user through the SID and per session through the Local prefix. It
-            // serializes the check-then-create among plugins in the same session.
-            string mutexName = "Local\\CadSharedIdentity-" + System.Security.Principal.WindowsIdentity.GetCurrent().User.Value;
+            // The mutex is per user through the SID (the user name where no SID exists) and per
+            // session through the Local prefix. It serializes the check-then-create among plugins
+            // in the same session.
+            string mutexName = "Local\\CadSharedIdentity-" + (Environment.OSVersion.Platform == PlatformID.Win32NT ? System.Security.Principal.WindowsIdentity.GetCurrent().User.Value : Environment.UserName);
             using (var mutex = new System.Threading.Mutex(false, mutexName))
             {
                 bool locked = false;

@@ -34,7 +34,7 @@ internal static class MemberAccountClient
     private static Session? session;
     private static string? access;
     private static long deadline;
-    internal static string Endpoint => "https://member-auth.example";
+    internal static string Endpoint => Environment.GetEnvironmentVariable("PATHSECTION_MEMBER_ENDPOINT") ?? "https://member-auth.example";
     internal static RuntimeJsonSerializer Json() => new() { MaxJsonLength = 4 << 20, RecursionLimit = 32 };
 
     private static string DirectoryPath => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "PathSection3D", "config");
