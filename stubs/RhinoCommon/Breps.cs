@@ -167,8 +167,9 @@ namespace Rhino.Geometry
 
     public class BrepEdge : CurveProxy
     {
-        internal BrepEdge(Segment segment, EdgeAdjacency valence) { Set(new[] { segment }); Valence = valence; }
+        internal BrepEdge(Segment segment, EdgeAdjacency valence, List<int> faces) { Set(new[] { segment }); Valence = valence; Faces = faces; }
         public EdgeAdjacency Valence { get; }
+        internal List<int> Faces { get; }
     }
 
     public class Brep : GeometryBase
@@ -187,8 +188,19 @@ namespace Rhino.Geometry
         public Brep DuplicateSubBrep(IEnumerable<int> faceIndices) => new Brep(faceIndices.Select(i => Data[i].Copy()));
         public double GetArea() => Data.Sum(f => f.Area);
         public Brep[] Trim(Plane cutter, double intersectionTolerance) => new Brep[0];
-        public Brep[] GetConnectedComponents() => new[] { DuplicateBrep() };
-        public Curve[] DuplicateNakedEdgeCurves(bool nakedOuter, bool nakedInner) => new Curve[0];
+        /// <summary>Faces joined through shared edges, each group as its own polysurface.</summary>
+        public Brep[] GetConnectedComponents()
+        {
+            var group = Enumerable.Range(0, Data.Count).ToArray();
+            int Root(int i) => group[i] == i ? i : group[i] = Root(group[i]);
+            foreach (var edge in Edges.Edges)
+                foreach (var face in edge.Faces.Skip(1))
+                    group[Root(face)] = Root(edge.Faces[0]);
+            return Enumerable.Range(0, Data.Count).GroupBy(Root).Select(g => DuplicateSubBrep(g)).ToArray();
+        }
+
+        public Curve[] DuplicateNakedEdgeCurves(bool nakedOuter, bool nakedInner) =>
+            nakedOuter ? Edges.Edges.Where(e => e.Valence == EdgeAdjacency.Naked).Select(e => (Curve)e.Make(e.Segments)).ToArray() : new Curve[0];
         public void Flip() { }
 
         public Point3d ClosestPoint(Point3d testPoint)
@@ -216,8 +228,44 @@ namespace Rhino.Geometry
         }
 
         public static Brep[] CreateFromSweep(Curve rail, Curve shape, bool closed, double tolerance) => new Brep[0];
-        public static Brep[] JoinBreps(IEnumerable<Brep> brepsToJoin, double tolerance) => new[] { new Brep(brepsToJoin.SelectMany(b => b.Data.Select(f => f.Copy()))) };
-        internal static Brep SplitFace(BrepFace face, IEnumerable<Curve> curves, double tolerance) => null;
+        /// <summary>Every face of the input, grouped into polysurfaces by the edges they share.</summary>
+        public static Brep[] JoinBreps(IEnumerable<Brep> brepsToJoin, double tolerance) =>
+            new Brep(brepsToJoin.Where(b => b != null).SelectMany(b => b.Data.Select(f => f.Copy()))).GetConnectedComponents();
+
+        /// <summary>
+        /// Splits a planar face by curves that run across it from boundary to boundary, one after
+        /// another: each cut divides the piece that holds its middle. Null when a cut does not.
+        /// </summary>
+        internal static Brep SplitFace(BrepFace face, IEnumerable<Curve> curves, double tolerance)
+        {
+            var pieces = new List<PlanarFace> { face.Data.Copy() };
+            foreach (var cut in curves)
+            {
+                if (cut == null || cut.Segments.Count == 0 || cut.IsClosed) return null;
+                var middle = cut.PointAtNormalizedLength(0.5);
+                int index = pieces.FindIndex(f => f.Relation(middle, tolerance) == PointFaceRelation.Interior);
+                if (index < 0) return null;
+                var piece = pieces[index];
+                var loop = piece.Loop;
+                if (!loop.ClosestPoint(cut.PointAtStart, out double t0) || !loop.ClosestPoint(cut.PointAtEnd, out double t1)
+                    || loop.PointAt(t0).DistanceTo(cut.PointAtStart) > tolerance || loop.PointAt(t1).DistanceTo(cut.PointAtEnd) > tolerance
+                    || loop.PointAt(t0).DistanceTo(loop.PointAt(t1)) <= tolerance)
+                    return null;
+                var forward = loop.Trim(t0, t1);
+                var backward = loop.Trim(t1, t0);
+                if (forward == null || backward == null) return null;
+                var reversed = cut.DuplicateCurve();
+                reversed.Reverse();
+                var first = new PolyCurve();
+                first.Set(forward.Segments.Concat(reversed.Segments));
+                var second = new PolyCurve();
+                second.Set(backward.Segments.Concat(cut.Segments));
+                pieces[index] = new PlanarFace(piece.Plane, first);
+                pieces.Insert(index + 1, new PlanarFace(piece.Plane, second));
+            }
+            var split = new Brep(pieces);
+            return split.IsValid ? split : null;
+        }
 
         internal override JObject Write() => new JObject { ["type"] = "brep", ["faces"] = new JArray(Data.Select(f => f.Loop.Write())) };
 
@@ -263,10 +311,43 @@ namespace Rhino.Geometry.Collections
 
     public class BrepEdgeList : IEnumerable<BrepEdge>
     {
+        private const double Tolerance = 1e-6;
+
+        /// <summary>
+        /// The faces' loop pieces, cut where another face's corner lies on them; a piece that two
+        /// faces share is one interior edge.
+        /// </summary>
         internal BrepEdgeList(Brep brep)
         {
-            Edges = brep.Data.SelectMany(f => f.Loop.Segments).Select(s => new BrepEdge(s, EdgeAdjacency.Naked)).ToList();
+            var corners = brep.Data.Select(f => f.Loop.Segments.Select(s => s.Start).ToList()).ToList();
+            var found = new List<(Segment Piece, List<int> Faces)>();
+            for (int f = 0; f < brep.Data.Count; f++)
+            {
+                foreach (var segment in brep.Data[f].Loop.Segments)
+                {
+                    var cuts = corners.Where((c, g) => g != f).SelectMany(c => c)
+                        .Select(p => (Point: p, S: segment.Closest(p)))
+                        .Where(c => c.S > 1e-9 && c.S < 1 - 1e-9 && segment.At(c.S).DistanceTo(c.Point) <= Tolerance)
+                        .Select(c => c.S).OrderBy(x => x).ToList();
+                    var stations = new[] { 0.0 }.Concat(cuts).Concat(new[] { 1.0 }).ToList();
+                    for (int k = 0; k + 1 < stations.Count; k++)
+                    {
+                        var piece = segment.Sub(stations[k], stations[k + 1]);
+                        if (piece.Length <= Tolerance) continue;
+                        int same = found.FindIndex(e => Same(e.Piece, piece));
+                        if (same < 0) found.Add((piece, new List<int> { f }));
+                        else found[same].Faces.Add(f);
+                    }
+                }
+            }
+            Edges = found.Select(e => new BrepEdge(e.Piece, e.Faces.Count == 1 ? EdgeAdjacency.Naked
+                : e.Faces.Count == 2 ? EdgeAdjacency.Interior : EdgeAdjacency.NonManifold, e.Faces)).ToList();
         }
+
+        private static bool Same(Segment a, Segment b) =>
+            ((a.Start.DistanceTo(b.Start) <= Tolerance && a.End.DistanceTo(b.End) <= Tolerance) || (a.Start.DistanceTo(b.End) <= Tolerance && a.End.DistanceTo(b.Start) <= Tolerance))
+            && a.At(0.5).DistanceTo(b.At(0.5)) <= Tolerance;
+
         internal List<BrepEdge> Edges { get; }
         public IEnumerator<BrepEdge> GetEnumerator() => Edges.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
@@ -330,8 +411,152 @@ namespace Rhino.Geometry.Intersect
             return true;
         }
 
-        public static CurveIntersections CurveCurve(Curve curveA, Curve curveB, double tolerance, double overlapTolerance) => null;
-        public static CurveIntersections CurveSelf(Curve curve, double tolerance) => null;
-        public static CurveIntersections CurvePlane(Curve curve, Plane plane, double tolerance) => null;
+        public static CurveIntersections CurveCurve(Curve curveA, Curve curveB, double tolerance, double overlapTolerance)
+        {
+            if (curveA == null || curveB == null || curveA.Segments.Count == 0 || curveB.Segments.Count == 0) return null;
+            var events = new List<IntersectionEvent>();
+            for (int i = 0; i < curveA.Segments.Count; i++)
+                for (int j = 0; j < curveB.Segments.Count; j++)
+                    Meet(curveA, i, curveB, j, tolerance, events);
+            return new CurveIntersections(events.OrderBy(e => e.ParameterA));
+        }
+
+        public static CurveIntersections CurveSelf(Curve curve, double tolerance)
+        {
+            if (curve == null || curve.Segments.Count == 0) return null;
+            var events = new List<IntersectionEvent>();
+            int n = curve.Segments.Count;
+            for (int i = 0; i < n; i++)
+                for (int j = i + 1; j < n; j++)
+                {
+                    var found = new List<IntersectionEvent>();
+                    Meet(curve, i, curve, j, tolerance, found);
+                    // Neighbouring pieces always share their joint; only another meeting counts.
+                    bool neighbours = j == i + 1 || (curve.IsClosed && i == 0 && j == n - 1);
+                    foreach (var e in found)
+                        if (e.IsOverlap || !neighbours || Math.Min(e.PointA.DistanceTo(curve.Segments[i].Start), e.PointA.DistanceTo(curve.Segments[i].End)) > tolerance)
+                            events.Add(e);
+                }
+            return new CurveIntersections(events);
+        }
+
+        public static CurveIntersections CurvePlane(Curve curve, Plane plane, double tolerance)
+        {
+            if (curve == null || curve.Segments.Count == 0) return null;
+            var events = new List<IntersectionEvent>();
+            for (int i = 0; i < curve.Segments.Count; i++)
+            {
+                var segment = curve.Segments[i];
+                var samples = Enumerable.Range(0, 257).Select(k => k / 256.0).ToArray();
+                if (samples.All(s => Math.Abs(plane.DistanceTo(segment.At(s))) <= tolerance))
+                {
+                    events.Add(new IntersectionEvent { IsOverlap = true, PointA = segment.Start, PointB = segment.Start, ParameterA = curve.ParameterOf(i, 0), OverlapA = new Interval(curve.ParameterOf(i, 0), curve.ParameterOf(i, 1)) });
+                    continue;
+                }
+                for (int k = 0; k < samples.Length - 1; k++)
+                {
+                    double s0 = samples[k], s1 = samples[k + 1];
+                    double d0 = plane.DistanceTo(segment.At(s0)), d1 = plane.DistanceTo(segment.At(s1));
+                    if (d0 == 0 || d0 * d1 < 0 || (k == samples.Length - 2 && d1 == 0))
+                    {
+                        // Bisection to the crossing.
+                        double lo = s0, hi = s1;
+                        if (d0 == 0) hi = lo;
+                        else if (d1 == 0) lo = hi;
+                        for (int step = 0; step < 60 && hi - lo > 1e-15; step++)
+                        {
+                            double mid = (lo + hi) / 2;
+                            if (plane.DistanceTo(segment.At(mid)) * d0 > 0) lo = mid; else hi = mid;
+                        }
+                        var point = segment.At((lo + hi) / 2);
+                        Add(events, new IntersectionEvent { PointA = point, PointB = point, ParameterA = curve.ParameterOf(i, (lo + hi) / 2) }, tolerance);
+                    }
+                }
+            }
+            return new CurveIntersections(events.OrderBy(e => e.ParameterA));
+        }
+
+        private static void Add(List<IntersectionEvent> events, IntersectionEvent found, double tolerance)
+        {
+            if (found.IsPoint && events.Any(e => e.IsPoint && e.PointA.DistanceTo(found.PointA) <= tolerance)) return;
+            events.Add(found);
+        }
+
+        /// <summary>Where piece i of a meets piece j of b: points, or the shared span of two overlapping lines.</summary>
+        private static void Meet(Curve a, int i, Curve b, int j, double tolerance, List<IntersectionEvent> events)
+        {
+            var sa = a.Segments[i];
+            var sb = b.Segments[j];
+            var candidates = new List<Point3d>();
+            if (!sa.IsArc && !sb.IsArc)
+            {
+                if (LineLine(sa.Line, sb.Line, out double ta, out double tb, 0, false))
+                    candidates.Add(sa.Line.PointAt(ta));
+                else if (sb.Line.DistanceTo(sa.Line.From, false) <= tolerance)
+                {
+                    // Parallel and on one line: the span both cover.
+                    double u0 = sa.Line.ClosestParameter(sb.Line.From), u1 = sa.Line.ClosestParameter(sb.Line.To);
+                    double lo = Math.Max(0, Math.Min(u0, u1)), hi = Math.Min(1, Math.Max(u0, u1));
+                    if (hi - lo > tolerance / Math.Max(sa.Length, 1e-300))
+                    {
+                        events.Add(new IntersectionEvent
+                        {
+                            IsOverlap = true, PointA = sa.At(lo), PointB = sa.At(lo), ParameterA = a.ParameterOf(i, lo), ParameterB = b.ParameterOf(j, sb.Closest(sa.At(lo))),
+                            OverlapA = new Interval(a.ParameterOf(i, lo), a.ParameterOf(i, hi))
+                        });
+                        return;
+                    }
+                    if (hi - lo >= -1e-9) candidates.Add(sa.At(Math.Max(0, Math.Min(1, (lo + hi) / 2))));
+                }
+            }
+            else if (sa.IsArc && sb.IsArc) candidates.AddRange(CircleCircle(sa.Arc, sb.Arc));
+            else
+            {
+                var arc = sa.IsArc ? sa.Arc : sb.Arc;
+                var line = sa.IsArc ? sb.Line : sa.Line;
+                candidates.AddRange(LineCircle(line, arc));
+            }
+            // Pieces meeting at an end are found at the ends too.
+            foreach (var end in new[] { sa.Start, sa.End })
+                if (sb.At(sb.Closest(end)).DistanceTo(end) <= tolerance) candidates.Add(end);
+            foreach (var end in new[] { sb.Start, sb.End })
+                if (sa.At(sa.Closest(end)).DistanceTo(end) <= tolerance) candidates.Add(end);
+            foreach (var p in candidates)
+            {
+                double ua = sa.Closest(p), ub = sb.Closest(p);
+                var pa = sa.At(ua);
+                var pb = sb.At(ub);
+                if (pa.DistanceTo(p) > tolerance || pb.DistanceTo(p) > tolerance) continue;
+                Add(events, new IntersectionEvent { PointA = pa, PointB = pb, ParameterA = a.ParameterOf(i, ua), ParameterB = b.ParameterOf(j, ub) }, tolerance);
+            }
+        }
+
+        private static IEnumerable<Point3d> LineCircle(Line line, Arc arc)
+        {
+            var plane = arc.Plane;
+            plane.Coordinates(line.From, out double x0, out double y0);
+            plane.Coordinates(line.To, out double x1, out double y1);
+            double dx = x1 - x0, dy = y1 - y0;
+            double qa = dx * dx + dy * dy, qb = 2 * (x0 * dx + y0 * dy), qc = x0 * x0 + y0 * y0 - arc.Radius * arc.Radius;
+            double disc = qb * qb - 4 * qa * qc;
+            if (qa == 0) yield break;
+            if (disc < 0 && disc > -1e-9 * qb * qb) disc = 0;
+            if (disc < 0) yield break;
+            foreach (double t in new[] { (-qb - Math.Sqrt(disc)) / (2 * qa), (-qb + Math.Sqrt(disc)) / (2 * qa) })
+                yield return line.PointAt(t);
+        }
+
+        private static IEnumerable<Point3d> CircleCircle(Arc a, Arc b)
+        {
+            var plane = a.Plane;
+            plane.Coordinates(b.Center, out double cx, out double cy);
+            double d = Math.Sqrt(cx * cx + cy * cy);
+            if (d == 0 || d > a.Radius + b.Radius + 1e-9 || d < Math.Abs(a.Radius - b.Radius) - 1e-9) yield break;
+            double along = (a.Radius * a.Radius - b.Radius * b.Radius + d * d) / (2 * d);
+            double h = Math.Sqrt(Math.Max(0, a.Radius * a.Radius - along * along));
+            double ux = cx / d, uy = cy / d;
+            yield return plane.PointAt(along * ux - h * uy, along * uy + h * ux);
+            yield return plane.PointAt(along * ux + h * uy, along * uy - h * ux);
+        }
     }
 }

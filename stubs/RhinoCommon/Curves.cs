@@ -161,6 +161,9 @@ namespace Rhino.Geometry
             }
         }
 
+        /// <summary>The curve parameter at s of piece i.</summary>
+        internal double ParameterOf(int i, double s) => Breaks[i] + s * (Breaks[i + 1] - Breaks[i]);
+
         public int SpanCount => Segments.Count;
         public Interval SpanDomain(int spanIndex) => new Interval(Breaks[spanIndex], Breaks[spanIndex + 1]);
 
@@ -346,7 +349,11 @@ namespace Rhino.Geometry
         {
             var result = new List<Segment>();
             int i0 = Locate(t0, out var s0), i1 = Locate(t1, out var s1);
-            if (i0 == i1 && s1 - s0 > 1e-12) { result.Add(Segments[i0].Sub(s0, s1)); return result; }
+            if (i0 == i1)
+            {
+                if (s1 - s0 > 1e-12) result.Add(Segments[i0].Sub(s0, s1));
+                return result;
+            }
             if (s0 < 1 - 1e-12) result.Add(Segments[i0].Sub(s0, 1));
             for (int i = i0 + 1; i < i1; i++) result.Add(Segments[i]);
             if (i1 > i0 && s1 > 1e-12) result.Add(Segments[i1].Sub(0, s1));
@@ -369,10 +376,14 @@ namespace Rhino.Geometry
         public Curve[] Split(IEnumerable<double> t)
         {
             var domain = Domain;
-            var cuts = t.Where(v => v > domain.T0 + 1e-12 && v < domain.T1 - 1e-12).Distinct().OrderBy(v => v).ToList();
-            if (cuts.Count == 0) return new Curve[0];
+            bool closed = IsClosed;
+            // On a closed curve a parameter at either end of the domain splits at the seam.
+            var cuts = t.Select(v => closed && Math.Abs(v - domain.T1) <= 1e-12 ? domain.T0 : v)
+                .Where(v => closed ? v >= domain.T0 - 1e-12 && v < domain.T1 : v > domain.T0 + 1e-12 && v < domain.T1 - 1e-12)
+                .Select(v => Math.Max(v, domain.T0)).Distinct().OrderBy(v => v).ToList();
+            if (cuts.Count == 0 || (closed && cuts.Count == 1 && cuts[0] == domain.T0)) return new Curve[0];
             var result = new List<Curve>();
-            if (IsClosed)
+            if (closed)
             {
                 for (int i = 0; i < cuts.Count - 1; i++) result.Add(Trim(cuts[i], cuts[i + 1]));
                 result.Add(Trim(cuts[cuts.Count - 1], cuts[0]));

@@ -103,7 +103,7 @@ namespace Rhino.Input.Custom
 
         /// <summary>
         /// Prompts until an answer is taken. Options are handled here; any other word goes to
-        /// answer, which returns null to refuse it and ask again.
+        /// answer, which returns null to refuse it, or NoResult to take it, and ask again.
         /// </summary>
         internal GetResult Ask(Func<string, GetResult?> answer, Func<GetResult?> enter = null)
         {
@@ -271,7 +271,7 @@ namespace Rhino.Input.Custom
                 if (item == null) return null;
                 if (picked.Any(p => p.ObjectId == item.ObjectId && p.GeometryComponentIndex.Index == item.GeometryComponentIndex.Index)) return null;
                 picked.Add(item);
-                return maximumNumber > 0 && picked.Count >= maximumNumber ? GetResult.Object : (GetResult?)null;
+                return maximumNumber > 0 && picked.Count >= maximumNumber ? GetResult.Object : GetResult.NoResult;
             }, () => picked.Count >= Math.Max(1, minimumNumber) ? GetResult.Object : GetResult.Nothing);
         }
 
