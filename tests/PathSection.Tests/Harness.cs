@@ -35,10 +35,10 @@ namespace PathSection.Tests
 
         internal static string SettingsDirectory => Path.Combine(Root, "settings");
 
-        /// <summary>Opens the document (empty when null), runs the script and returns what it printed.</summary>
+        /// <summary>Opens the document (keeps the open one when null), runs the script and returns what it printed.</summary>
         internal static string Run(string script, string document = null)
         {
-            Open(document);
+            if (document != null) Open(document);
             return Capture(() => RhinoApp.RunScript(script, true));
         }
 
