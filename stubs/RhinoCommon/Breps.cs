@@ -60,11 +60,11 @@ namespace Rhino.Geometry
     public class SweepOneRail
     {
         public SweepOneRail() { }
-        public double SweepTolerance { get; set; }
-        public double AngleToleranceRadians { get; set; }
-        public bool GlobalShapeBlending { get; set; }
-        public int MiterType { get; set; }
-        public bool ClosedSweep { get; set; }
+        public double SweepTolerance { internal get; set; }
+        public double AngleToleranceRadians { internal get; set; }
+        public bool GlobalShapeBlending { internal get; set; }
+        public int MiterType { internal get; set; }
+        public bool ClosedSweep { internal get; set; }
         public void SetToRoadlikeTop() { }
         public Brep[] PerformSweep(Curve rail, IEnumerable<Curve> crossSections, IEnumerable<double> crossSectionParameters) => new Brep[0];
     }
@@ -73,10 +73,10 @@ namespace Rhino.Geometry
     public class SweepTwoRail
     {
         public SweepTwoRail() { }
-        public double SweepTolerance { get; set; }
-        public double AngleToleranceRadians { get; set; }
-        public bool MaintainHeight { get; set; }
-        public bool ClosedSweep { get; set; }
+        public double SweepTolerance { internal get; set; }
+        public double AngleToleranceRadians { internal get; set; }
+        public bool MaintainHeight { internal get; set; }
+        public bool ClosedSweep { internal get; set; }
         public Brep[] PerformSweep(Curve rail1, Curve rail2, IEnumerable<Curve> crossSections) => new Brep[0];
     }
 

@@ -33,7 +33,7 @@ namespace Rhino.Geometry
         internal virtual JObject Write() => null;
         public virtual bool Transform(Transform xform) => false;
         public BoundingBox GetBoundingBox(bool accurate) => new BoundingBox(Samples());
-        public BoundingBox GetBoundingBox(Transform xform) => new BoundingBox(Samples().Select(p => xform * p));
+        public BoundingBox GetBoundingBox(Transform xform) => new BoundingBox(Samples().Select(p => xform.Apply(p)));
 
         public static bool GeometryEquals(GeometryBase first, GeometryBase second) =>
             first != null && second != null && first.GetType() == second.GetType() && JToken.DeepEquals(first.Write(), second.Write());
@@ -94,10 +94,10 @@ namespace Rhino.Geometry
 
         internal Segment Transformed(Transform x)
         {
-            if (!IsArc) return new Segment(new Line(x * Line.From, x * Line.To));
+            if (!IsArc) return new Segment(new Line(x.Apply(Line.From), x.Apply(Line.To)));
             var plane = Arc.Plane;
-            var o = x * plane.Origin;
-            var scale = (x * (plane.Origin + plane.XAxis) - o).Length;
+            var o = x.Apply(plane.Origin);
+            var scale = (x.Apply(plane.Origin + plane.XAxis) - o).Length;
             plane.Transform(x);
             return new Segment(new Arc(new Circle(plane, Arc.Radius * scale), new Interval(Arc.StartAngle, Arc.EndAngle)));
         }

@@ -248,13 +248,13 @@ namespace Rhino.Input.Custom
         private GetObjectGeometryFilter custom;
 
         public GetObject() { }
-        public ObjectType GeometryFilter { get; set; } = ObjectType.AnyObject;
-        public GeometryAttributeFilter GeometryAttributeFilter { get; set; }
-        public bool SubObjectSelect { get; set; } = true;
-        public bool BottomObjectPreference { get; set; }
-        public bool OneByOnePostSelect { get; set; }
-        public bool GroupSelect { get; set; }
-        public bool ReferenceObjectSelect { get; set; }
+        public ObjectType GeometryFilter { internal get; set; } = ObjectType.AnyObject;
+        public GeometryAttributeFilter GeometryAttributeFilter { internal get; set; }
+        public bool SubObjectSelect { internal get; set; } = true;
+        public bool BottomObjectPreference { internal get; set; }
+        public bool OneByOnePostSelect { internal get; set; }
+        public bool GroupSelect { internal get; set; }
+        public bool ReferenceObjectSelect { internal get; set; }
         public int ObjectCount => picked.Count;
 
         public void EnablePreSelect(bool enable, bool ignoreUnacceptablePreselectedObjects) { }

@@ -10,9 +10,9 @@ namespace Rhino.Geometry
     public struct Point3d
     {
         public Point3d(double x, double y, double z) { X = x; Y = y; Z = z; }
-        public double X { get; set; }
-        public double Y { get; set; }
-        public double Z { get; set; }
+        public double X { get; }
+        public double Y { get; }
+        public double Z { get; }
         public static Point3d Origin => new Point3d(0, 0, 0);
         public static Point3d Unset => new Point3d(-1.23432101234321e+308, -1.23432101234321e+308, -1.23432101234321e+308);
         public bool IsValid => X > -1e308 && !double.IsNaN(X) && !double.IsNaN(Y) && !double.IsNaN(Z) && !double.IsInfinity(X) && !double.IsInfinity(Y) && !double.IsInfinity(Z);
@@ -29,15 +29,15 @@ namespace Rhino.Geometry
     public struct Point2d
     {
         public Point2d(double x, double y) { X = x; Y = y; }
-        public double X { get; set; }
-        public double Y { get; set; }
+        internal double X { get; }
+        internal double Y { get; }
     }
 
     public struct Vector3d
     {
         public Vector3d(double x, double y, double z) { X = x; Y = y; Z = z; }
-        public double X { get; set; }
-        public double Y { get; set; }
+        public double X { get; private set; }
+        public double Y { get; private set; }
         public double Z { get; set; }
         public double Length => Math.Sqrt(SquareLength);
         public double SquareLength => X * X + Y * Y + Z * Z;
@@ -74,8 +74,8 @@ namespace Rhino.Geometry
     public struct Interval
     {
         public Interval(double t0, double t1) { T0 = t0; T1 = t1; }
-        public double T0 { get; set; }
-        public double T1 { get; set; }
+        public double T0 { get; }
+        public double T1 { get; }
         public double Length => T1 - T0;
         public double Mid => (T0 + T1) / 2;
         public double ParameterAt(double normalizedParameter) => T0 + normalizedParameter * (T1 - T0);
@@ -87,13 +87,13 @@ namespace Rhino.Geometry
     public struct Line
     {
         public Line(Point3d from, Point3d to) { From = from; To = to; }
-        public Point3d From { get; set; }
-        public Point3d To { get; set; }
-        public double Length => From.DistanceTo(To);
-        public Vector3d Direction => To - From;
+        public Point3d From { get; private set; }
+        public Point3d To { get; private set; }
+        internal double Length => From.DistanceTo(To);
+        internal Vector3d Direction => To - From;
         public Vector3d UnitTangent { get { var v = Direction; v.Unitize(); return v; } }
         public Point3d PointAt(double t) => From + Direction * t;
-        public double ClosestParameter(Point3d p)
+        internal double ClosestParameter(Point3d p)
         {
             var d = Direction;
             double l = d.SquareLength;
@@ -152,20 +152,20 @@ namespace Rhino.Geometry
             Origin = origin; XAxis = xDirection; YAxis = y; ZAxis = Vector3d.CrossProduct(xDirection, y);
         }
         public static Plane WorldXY => new Plane(Point3d.Origin, Vector3d.XAxis, Vector3d.YAxis);
-        public Point3d Origin { get; set; }
-        public Vector3d XAxis { get; set; }
-        public Vector3d YAxis { get; set; }
-        public Vector3d ZAxis { get; set; }
+        public Point3d Origin { get; private set; }
+        public Vector3d XAxis { get; private set; }
+        public Vector3d YAxis { get; private set; }
+        internal Vector3d ZAxis { get; private set; }
         public Vector3d Normal => ZAxis;
-        public bool IsValid => XAxis.Length > 0.5 && YAxis.Length > 0.5;
+        internal bool IsValid => XAxis.Length > 0.5 && YAxis.Length > 0.5;
         public double DistanceTo(Point3d testPoint) => (testPoint - Origin) * ZAxis;
-        public Point3d PointAt(double u, double v) => Origin + XAxis * u + YAxis * v;
+        internal Point3d PointAt(double u, double v) => Origin + XAxis * u + YAxis * v;
         internal void Coordinates(Point3d p, out double u, out double v) { var d = p - Origin; u = d * XAxis; v = d * YAxis; }
         public bool Transform(Transform xform)
         {
-            var o = xform * Origin;
-            var x = xform * (Origin + XAxis) - o;
-            var y = xform * (Origin + YAxis) - o;
+            var o = xform.Apply(Origin);
+            var x = xform.Apply(Origin + XAxis) - o;
+            var y = xform.Apply(Origin + YAxis) - o;
             if (x.Length == 0 || y.Length == 0) return false;
             this = new Plane(o, x, y);
             return true;
@@ -175,12 +175,12 @@ namespace Rhino.Geometry
     public struct Circle
     {
         public Circle(Plane plane, double radius) { Plane = plane; Radius = radius; }
-        public Plane Plane { get; set; }
-        public double Radius { get; set; }
+        internal Plane Plane { get; }
+        public double Radius { get; }
         public Point3d Center => Plane.Origin;
         public Vector3d Normal => Plane.ZAxis;
         public bool IsValid => Radius > 0 && Plane.IsValid;
-        public Point3d PointAt(double angle) => Plane.Origin + Plane.XAxis * (Radius * Math.Cos(angle)) + Plane.YAxis * (Radius * Math.Sin(angle));
+        internal Point3d PointAt(double angle) => Plane.Origin + Plane.XAxis * (Radius * Math.Cos(angle)) + Plane.YAxis * (Radius * Math.Sin(angle));
         internal double AngleOf(Point3d p)
         {
             Plane.Coordinates(p, out var u, out var v);
@@ -233,23 +233,20 @@ namespace Rhino.Geometry
     public struct Arc
     {
         public Arc(Circle circle, Interval angleIntervalRadians) { Plane = circle.Plane; Radius = circle.Radius; StartAngle = angleIntervalRadians.T0; EndAngle = angleIntervalRadians.T1; }
-        public Plane Plane { get; set; }
-        public double Radius { get; set; }
-        public double StartAngle { get; set; }
-        public double EndAngle { get; set; }
+        public Plane Plane { get; }
+        public double Radius { get; }
+        public double StartAngle { get; }
+        public double EndAngle { get; }
         public Point3d Center => Plane.Origin;
         public double Angle => EndAngle - StartAngle;
-        public double Length => Math.Abs(Angle) * Radius;
-        public bool IsValid => Radius > 0 && Angle > 0;
+        internal double Length => Math.Abs(Angle) * Radius;
         public Point3d StartPoint => PointAt(StartAngle);
-        public Point3d EndPoint => PointAt(EndAngle);
         public Point3d PointAt(double t) => new Circle(Plane, Radius).PointAt(t);
         public Vector3d TangentAt(double t) => Plane.YAxis * Math.Cos(t) - Plane.XAxis * Math.Sin(t);
     }
 
     public struct BoundingBox
     {
-        public BoundingBox(Point3d min, Point3d max) { Min = min; Max = max; }
         internal BoundingBox(IEnumerable<Point3d> points)
         {
             var list = points.ToList();
@@ -257,8 +254,8 @@ namespace Rhino.Geometry
             Min = new Point3d(list.Min(p => p.X), list.Min(p => p.Y), list.Min(p => p.Z));
             Max = new Point3d(list.Max(p => p.X), list.Max(p => p.Y), list.Max(p => p.Z));
         }
-        public Point3d Min { get; set; }
-        public Point3d Max { get; set; }
+        public Point3d Min { get; }
+        public Point3d Max { get; }
         public Point3d Center => new Point3d((Min.X + Max.X) / 2, (Min.Y + Max.Y) / 2, (Min.Z + Max.Z) / 2);
         public bool IsValid => Min.IsValid && Max.IsValid && Min.X <= Max.X && Min.Y <= Max.Y && Min.Z <= Max.Z;
         public Point3d[] GetCorners()
@@ -289,7 +286,7 @@ namespace Rhino.Geometry
             r[0, 0] = c + a.X * a.X * k; r[0, 1] = a.X * a.Y * k - a.Z * s; r[0, 2] = a.X * a.Z * k + a.Y * s;
             r[1, 0] = a.Y * a.X * k + a.Z * s; r[1, 1] = c + a.Y * a.Y * k; r[1, 2] = a.Y * a.Z * k - a.X * s;
             r[2, 0] = a.Z * a.X * k - a.Y * s; r[2, 1] = a.Z * a.Y * k + a.X * s; r[2, 2] = c + a.Z * a.Z * k;
-            return Translation((Vector3d)rotationCenter) * r * Translation(-(Vector3d)rotationCenter);
+            return Multiply(Multiply(Translation((Vector3d)rotationCenter), r), Translation(-(Vector3d)rotationCenter));
         }
         public static Transform PlaneToPlane(Plane plane0, Plane plane1)
         {
@@ -300,7 +297,7 @@ namespace Rhino.Geometry
             var fromLocal = Identity;
             var axes1 = new[] { plane1.XAxis, plane1.YAxis, plane1.ZAxis };
             for (int i = 0; i < 3; i++) { fromLocal[0, i] = axes1[i].X; fromLocal[1, i] = axes1[i].Y; fromLocal[2, i] = axes1[i].Z; }
-            return Translation((Vector3d)plane1.Origin) * fromLocal * toLocal * Translation(-(Vector3d)plane0.Origin);
+            return Multiply(Multiply(Multiply(Translation((Vector3d)plane1.Origin), fromLocal), toLocal), Translation(-(Vector3d)plane0.Origin));
         }
         public static Transform PlanarProjection(Plane plane)
         {
@@ -314,7 +311,7 @@ namespace Rhino.Geometry
             for (int i = 0; i < 3; i++) t[i, 3] = d * nn[i];
             return t;
         }
-        public static Transform operator *(Transform a, Transform b)
+        internal static Transform Multiply(Transform a, Transform b)
         {
             var r = new Transform();
             for (int i = 0; i < 4; i++)
@@ -326,8 +323,9 @@ namespace Rhino.Geometry
                 }
             return r;
         }
-        public static Point3d operator *(Transform t, Point3d p)
+        internal Point3d Apply(Point3d p)
         {
+            var t = this;
             double w = t[3, 0] * p.X + t[3, 1] * p.Y + t[3, 2] * p.Z + t[3, 3];
             if (w == 0) w = 1;
             return new Point3d((t[0, 0] * p.X + t[0, 1] * p.Y + t[0, 2] * p.Z + t[0, 3]) / w,
@@ -338,7 +336,7 @@ namespace Rhino.Geometry
 
     public struct ControlPoint
     {
-        public ControlPoint(Point3d location, double weight) { Location = location; Weight = weight; }
+        internal ControlPoint(Point3d location, double weight) { Location = location; Weight = weight; }
         public Point3d Location { get; }
         public double Weight { get; }
     }
@@ -347,10 +345,10 @@ namespace Rhino.Geometry
 
     public struct ComponentIndex
     {
-        public ComponentIndex(ComponentIndexType type, int index) { ComponentIndexType = type; Index = index; }
+        internal ComponentIndex(ComponentIndexType type, int index) { ComponentIndexType = type; Index = index; }
         public ComponentIndexType ComponentIndexType { get; }
         public int Index { get; }
-        public static ComponentIndex Unset => new ComponentIndex(ComponentIndexType.InvalidType, -1);
+        internal static ComponentIndex Unset => new ComponentIndex(ComponentIndexType.InvalidType, -1);
     }
 
     public enum Continuity { None, C0_continuous, C1_continuous, C2_continuous, G1_continuous, G2_continuous }

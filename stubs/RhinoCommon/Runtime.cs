@@ -82,8 +82,6 @@ namespace Rhino
             return next == "_Cancel" ? null : next;
         }
 
-        internal static void ClearInput() => words.Clear();
-
         private static string[] Split(string line) =>
             (line ?? string.Empty).Split(new[] { ' ', '\t', '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries);
     }
@@ -208,9 +206,9 @@ namespace Rhino.DocObjects
     public class ObjectAttributes : Runtime.CommonObject
     {
         public ObjectAttributes() { }
-        public string Name { get; set; }
+        public string Name { internal get; set; }
         public Guid ObjectId { get; set; }
-        public Color ObjectColor { get; set; } = Color.Black;
+        public Color ObjectColor { get; internal set; } = Color.Black;
         public Color DrawColor(RhinoDoc document) => ObjectColor;
         public ObjectAttributes Duplicate() => new ObjectAttributes { Name = Name, ObjectId = ObjectId, ObjectColor = ObjectColor };
     }
@@ -344,7 +342,7 @@ namespace Rhino.Display
     public class DisplayConduit
     {
         protected DisplayConduit() { }
-        public bool Enabled { get; set; }
+        public bool Enabled { internal get; set; }
         protected virtual void CalculateBoundingBox(CalculateBoundingBoxEventArgs e) { }
         protected virtual void PostDrawObjects(DrawEventArgs e) { }
         protected virtual void DrawForeground(DrawEventArgs e) { }
@@ -375,7 +373,7 @@ namespace Rhino.Display
     public class DisplayMaterial : IDisposable
     {
         public DisplayMaterial(Color diffuse) { }
-        public double Transparency { get; set; }
+        public double Transparency { internal get; set; }
         public void Dispose() { }
     }
 
