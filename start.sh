@@ -5,7 +5,7 @@
 set -euo pipefail
 here=$(cd "$(dirname "$0")" && pwd)
 document=$(readlink -f "${1:-$here/stubs/RhinoHost/sample.json}")
-dotnet build "$here/PathSection.slnx" -v q -nologo -clp:NoSummary >&2
+dotnet build "$here/PathSection.slnx" -v q -nologo -clp:"ErrorsOnly;NoSummary" >&2
 address=$(mktemp)
 mono "$here/stubs/MemberService/bin/Debug/net48/MemberService.exe" > "$address" &
 service=$!

@@ -17,7 +17,7 @@ namespace Rhino.Runtime
         public string ToJSON(SerializationOptions options) => (this as Geometry.GeometryBase)?.Write()?.ToString(Newtonsoft.Json.Formatting.None);
         public static CommonObject FromJSON(string json)
         {
-            try { return Geometry.GeometryBase.Read(JObject.Parse(json)); }
+            try { return Geometry.GeometryBase.ReadGeometry(JObject.Parse(json)); }
             catch (Exception) { return null; }
         }
     }
@@ -42,7 +42,7 @@ namespace Rhino.Geometry
         internal static Point3d Point(JToken t) => new Point3d((double)t[0], (double)t[1], (double)t[2]);
         internal static Vector3d Vector(JToken t) => new Vector3d((double)t[0], (double)t[1], (double)t[2]);
 
-        internal static GeometryBase Read(JObject json)
+        internal static GeometryBase ReadGeometry(JObject json)
         {
             switch ((string)json["type"])
             {
