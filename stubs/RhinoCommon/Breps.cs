@@ -134,7 +134,7 @@ namespace Rhino.Geometry
         public int FaceIndex { get; }
         internal PlanarFace Data => Brep.Data[FaceIndex];
         public override bool IsValid => true;
-        internal override IEnumerable<Point3d> Samples() => Data.Loop.Segments.SelectMany(s => s.Samples());
+        internal override IEnumerable<Point3d> Samples() => Data.Loop.Samples();
         public BrepLoop OuterLoop => new BrepLoop(this);
 
         public override Interval Domain(int direction)
@@ -161,7 +161,7 @@ namespace Rhino.Geometry
     {
         private readonly BrepFace face;
         internal BrepLoop(BrepFace face) { this.face = face; }
-        internal override IEnumerable<Point3d> Samples() => face.Data.Loop.Segments.SelectMany(s => s.Samples());
+        internal override IEnumerable<Point3d> Samples() => face.Data.Loop.Samples();
         public Curve To3dCurve() => face.Data.Loop.DuplicateCurve();
     }
 
@@ -182,7 +182,7 @@ namespace Rhino.Geometry
         public BrepEdgeList Edges => new BrepEdgeList(this);
         public override bool IsValid => Data.Count > 0 && Data.All(f => f.Loop.IsClosed && f.Area > 0);
         public bool IsManifold => Edges.Edges.All(e => e.Valence != EdgeAdjacency.NonManifold);
-        internal override IEnumerable<Point3d> Samples() => Data.SelectMany(f => f.Loop.Segments.SelectMany(s => s.Samples()));
+        internal override IEnumerable<Point3d> Samples() => Data.SelectMany(f => f.Loop.Samples());
         public override GeometryBase Duplicate() => DuplicateBrep();
         public Brep DuplicateBrep() => new Brep(Data.Select(f => f.Copy()));
         public Brep DuplicateSubBrep(IEnumerable<int> faceIndices) => new Brep(faceIndices.Select(i => Data[i].Copy()));

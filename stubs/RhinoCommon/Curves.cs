@@ -108,6 +108,21 @@ namespace Rhino.Geometry
             for (int i = 0; i <= n; i++) yield return At((double)i / n);
         }
 
+        /// <summary>The points of an arc farthest along each world axis, for exact bounding boxes.</summary>
+        internal IEnumerable<Point3d> Extremes()
+        {
+            if (!IsArc) yield break;
+            var x = Arc.Plane.XAxis; var y = Arc.Plane.YAxis;
+            foreach (var (cx, cy) in new[] { (x.X, y.X), (x.Y, y.Y), (x.Z, y.Z) })
+                foreach (var angle in new[] { Math.Atan2(cy, cx), Math.Atan2(cy, cx) + Math.PI })
+                {
+                    double a = angle;
+                    while (a < Arc.StartAngle) a += 2 * Math.PI;
+                    while (a > Arc.StartAngle + 2 * Math.PI) a -= 2 * Math.PI;
+                    if (a <= Arc.EndAngle) yield return Arc.PointAt(a);
+                }
+        }
+
         internal JObject Write() => IsArc
             ? new JObject { ["type"] = "arc", ["center"] = GeometryBase.Json(Arc.Center), ["xaxis"] = GeometryBase.Json(Arc.Plane.XAxis.AsPoint()), ["yaxis"] = GeometryBase.Json(Arc.Plane.YAxis.AsPoint()), ["radius"] = Arc.Radius, ["start"] = Arc.StartAngle, ["end"] = Arc.EndAngle }
             : new JObject { ["type"] = "line", ["from"] = GeometryBase.Json(Line.From), ["to"] = GeometryBase.Json(Line.To) };
@@ -149,7 +164,7 @@ namespace Rhino.Geometry
 
         public override bool IsValid => Segments.Count > 0 && Segments.All(s => s.Length > 0);
         public override GeometryBase Duplicate() => DuplicateCurve();
-        internal override IEnumerable<Point3d> Samples() => Segments.SelectMany(s => s.Samples());
+        internal override IEnumerable<Point3d> Samples() => Segments.SelectMany(s => s.Samples().Concat(s.Extremes()));
 
         public Interval Domain
         {
