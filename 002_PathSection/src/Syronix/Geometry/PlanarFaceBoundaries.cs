@@ -80,7 +80,7 @@ namespace Syronix.Geometry
             using (var cutter = new LineCurve(line.From, line.To))
             {
                 var events = Intersection.CurveCurve(cutter, loop, tolerance, tolerance);
-                if (loop == null || events == null) return pieces;
+                if (events == null) return pieces;
                 var stations = events.Where(e => e.IsPoint).Select(e => e.ParameterA).OrderBy(t => t).ToList();
                 for (int i = 0; i + 1 < stations.Count; i++)
                 {

@@ -18,8 +18,8 @@ namespace Syronix.Settings
         internal static void Load(out double longCut, out double shortCut, out bool keepOriginal)
         {
             var document = PreferencesFile.Read(FileName);
-            longCut = Size(document?.Element("LongCut"), DefaultLongCut);
-            shortCut = Size(document?.Element("ShortCut"), DefaultShortCut);
+            longCut = PreferencesFile.PositiveNumber(document?.Element("LongCut")) ?? DefaultLongCut;
+            shortCut = PreferencesFile.PositiveNumber(document?.Element("ShortCut")) ?? DefaultShortCut;
             keepOriginal = false;
             try { keepOriginal = (bool?)document?.Element("KeepOriginal") ?? false; }
             catch (FormatException) { }
@@ -31,12 +31,6 @@ namespace Syronix.Settings
                 new XElement("LongCut", longCut.ToString("R", CultureInfo.InvariantCulture)),
                 new XElement("ShortCut", shortCut.ToString("R", CultureInfo.InvariantCulture)),
                 new XElement("KeepOriginal", keepOriginal)));
-        }
-
-        private static double Size(XElement element, double fallback)
-        {
-            return element != null && double.TryParse(element.Value, NumberStyles.Float, CultureInfo.InvariantCulture, out var value)
-                && value > 0 && !double.IsInfinity(value) ? value : fallback;
         }
     }
 }

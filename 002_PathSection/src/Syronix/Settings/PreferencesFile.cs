@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Xml.Linq;
 
@@ -27,6 +28,16 @@ namespace Syronix.Settings
             {
                 return null;
             }
+        }
+
+        /// <summary>
+        /// The element's number when it is positive and finite; otherwise null, so the caller
+        /// keeps its default.
+        /// </summary>
+        internal static double? PositiveNumber(XElement element)
+        {
+            return element != null && double.TryParse(element.Value, NumberStyles.Float, CultureInfo.InvariantCulture, out var value)
+                && Geometry.FlangeWidthMath.IsPositiveFinite(value) ? value : (double?)null;
         }
 
         /// <summary>

@@ -18,10 +18,8 @@ namespace Syronix.Settings
         /// </summary>
         internal static double? Load(UnitSystem units)
         {
-            var element = PreferencesFile.Read(FileName)?.Elements("FitDeviation")
-                .FirstOrDefault(e => (string)e.Attribute("units") == units.ToString());
-            return element != null && double.TryParse(element.Value, NumberStyles.Float, CultureInfo.InvariantCulture, out var value)
-                && value > 0 && !double.IsInfinity(value) ? value : (double?)null;
+            return PreferencesFile.PositiveNumber(PreferencesFile.Read(FileName)?.Elements("FitDeviation")
+                .FirstOrDefault(e => (string)e.Attribute("units") == units.ToString()));
         }
 
         /// <summary>
