@@ -66,7 +66,7 @@ namespace PathSection.Tests
         }
 
         [Fact]
-        public void NormalizeForCloudDropsLocalBackgroundOnly()
+        public void NormalizeForCloudDropsLocalFilesOnly()
         {
             var resource = CustomResourceProtocol.Id("png", new byte[] { 1 });
             var text = "<panelAppearance version=\"1\" background=\"background-0123456789abcdef0123456789abcdef.png\" backgroundResource=\"" + resource + "\" blur=\"4\"/>";
@@ -75,6 +75,12 @@ namespace PathSection.Tests
             Assert.Contains(resource, normalized);
             Assert.Equal("HoleLength=20", CustomConfigurationCatalog.NormalizeForCloud("cfg_waist_hole", "HoleLength=20"));
             Assert.Equal(new[] { resource }, CustomResourceProtocol.References("cfg_panel_appearance", text));
+
+            var linetype = CustomResourceProtocol.Id("lin", new byte[] { 1 });
+            var layers = "<presetLayers><layer linetypeFile=\"dash.lin\"/><layer linetypeFile=\"" + linetype + "\"/></presetLayers>";
+            normalized = CustomConfigurationCatalog.NormalizeForCloud("cfg_preset_layers", layers);
+            Assert.DoesNotContain("dash.lin", normalized);
+            Assert.Equal(new[] { linetype }, CustomResourceProtocol.References("cfg_preset_layers", normalized));
         }
     }
 

@@ -56,9 +56,10 @@ namespace PathSection.Tests
         public void HelperLinesAreFoundOnlyWhenEachEndHasExactlyOne()
         {
             var rail = new LineCurve(P(0, 0), P(100, 0));
+            // A line running on from the path's end is not across it, so it is no candidate.
             var helpers = new List<(string, GeometryBase)>
             {
-                (Path, rail), (StartHelper, new LineCurve(P(0, -5), P(0, 5))), (EndHelper, new LineCurve(P(100, -5), P(100, 5)))
+                (Path, rail), (StartHelper, new LineCurve(P(0, -5), P(0, 5))), (EndHelper, new LineCurve(P(100, -5), P(100, 5))), (Id(5), new LineCurve(P(100, 0), P(120, 0)))
             };
             var doc = Harness.Open(Document(helpers.ToArray()));
             var excluded = new HashSet<Guid> { Guid.Parse(Path) };

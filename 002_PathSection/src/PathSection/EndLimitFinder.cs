@@ -215,8 +215,8 @@ internal static class EndLimitFinder
     /// <summary>
     /// Gathers straight pieces of selectable curve objects not in the excluded set, skipping pieces
     /// that coincide with a straight span of the path itself. Success needs exactly one distinct
-    /// line at each end, and the two must differ. hasCandidates reports whether any line touched
-    /// either end.
+    /// line across each end (see IsTransverse), and the two must differ. hasCandidates reports
+    /// whether any such line touched either end.
     /// </summary>
     internal static bool TryFind(RhinoDoc document, Curve path,
         ICollection<Guid> excluded, out Curve? first, out Curve? second,
@@ -305,7 +305,7 @@ internal static class EndLimitFinder
         foreach (var item in objects)
         {
             Curve curve = item.Curve;
-            if (!TouchesEnd(curve, endpoint, tolerance))
+            if (!IsTransverse(curve, endpoint, tangent, tolerance))
                 continue;
             var existing = matches.FirstOrDefault(
                 c => SameLine(c.Curve, curve, tolerance));

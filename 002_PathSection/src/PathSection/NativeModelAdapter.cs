@@ -429,7 +429,7 @@ namespace PathSection
             using (start)
             {
                 var extended = start.Extend(CurveEnd.End, after, CurveExtensionStyle.Smooth);
-                if (extended == null || !extended.IsValid) throw new InvalidOperationException("路径终点延伸失败。");
+                if (extended == null || !extended.IsValid) { extended?.Dispose(); throw new InvalidOperationException("路径终点延伸失败。"); }
                 return extended;
             }
         }
@@ -454,7 +454,11 @@ namespace PathSection
                     if (radial != null) return radial.ToBrep();
             }
             var results = Brep.CreateFromSweep(rail, profile, false, tolerance);
-            if (results == null || results.Length != 1 || !results[0].IsValid) throw new InvalidOperationException("该路径段扫掠失败。");
+            if (results == null || results.Length != 1 || !results[0].IsValid)
+            {
+                if (results != null) foreach (var b in results) b.Dispose();
+                throw new InvalidOperationException("该路径段扫掠失败。");
+            }
             return results[0];
         }
 
@@ -929,7 +933,7 @@ namespace PathSection
         /// </summary>
         private static ModelResult ConstructTransition(LpswPlan plan)
         {
-            if (plan.Stage != "plan" || plan.Transition?.Rail == null || plan.Transition.Sections?.Length < 2 || plan.Transition.Sections.Length > (plan.Transition.WorkflowVersion == 3 ? 802 : 288) || plan.Transition.Rail.Length > 256 || plan.Transition.WorkflowVersion < 0 || plan.Transition.WorkflowVersion > 3)
+            if (plan.Stage != "plan" || plan.Transition?.Rail == null || (plan.Transition.Sections?.Length ?? 0) < 2 || plan.Transition.Sections.Length > (plan.Transition.WorkflowVersion == 3 ? 802 : 288) || plan.Transition.Rail.Length > 256 || plan.Transition.WorkflowVersion < 0 || plan.Transition.WorkflowVersion > 3)
                 throw new InvalidOperationException("多剖面渐变板方案无效。");
             var owned = new List<IDisposable>();
             // Every curve the helper creates goes into `owned`, so a throw at any point still
@@ -1331,7 +1335,7 @@ namespace PathSection
                     for (int i = 0; i < source.Points.Count; i++)
                     {
                         var from = source.Points[i]; Vector3d v = from.Location - origin;
-                        var to = targetA + lateral * (v * widthDirection) + vertical * (v * heightAxis);
+                        var to = targetA + lateral * (v * widthAxis) + vertical * (v * heightAxis);
                         if (!source.Points.SetPoint(i, to, from.Weight)) throw new InvalidOperationException("圆弧剖面定位失败。");
                     }
                     if (!source.IsValid) throw new InvalidOperationException("圆弧剖面定位后无效。");

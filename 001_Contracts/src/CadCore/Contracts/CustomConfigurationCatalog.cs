@@ -19,7 +19,8 @@ namespace CadCore.Contracts
         public static bool IsLocalOnlyKey(string key) { return false; }
         /// <summary>
         /// Validates first, then removes the local "background" attribute or every layer
-        /// "linetypeFile" attribute before upload. All other keys come back unchanged.
+        /// "linetypeFile" attribute that names a local file, not a "cad-asset:" reference, before
+        /// upload. All other keys come back unchanged.
         /// </summary>
         public static string NormalizeForCloud(string key, string text)
         {
@@ -33,7 +34,7 @@ namespace CadCore.Contracts
                 var d = System.Xml.Linq.XDocument.Load(x, System.Xml.Linq.LoadOptions.PreserveWhitespace);
                 if (d.Root == null) throw new InvalidDataException("自定义设置缺少根节点。");
                 if (key == "cfg_panel_appearance") d.Root.Attribute("background")?.Remove();
-                else { var a = d.Root.Elements("layer").Attributes("linetypeFile").ToArray(); if (a.Length == 0) return text; foreach (var item in a) item.Remove(); }
+                else { var a = d.Root.Elements("layer").Attributes("linetypeFile").Where(v => !v.Value.StartsWith("cad-asset:", StringComparison.Ordinal)).ToArray(); if (a.Length == 0) return text; foreach (var item in a) item.Remove(); }
                 return d.ToString(System.Xml.Linq.SaveOptions.DisableFormatting);
             }
         }

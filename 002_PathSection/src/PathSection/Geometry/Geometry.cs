@@ -37,10 +37,12 @@ namespace PathSection.Geometry
                 // indices stay meaningful to callers.
                 if (part.GetLength() <= tolerance * 0.01)
                 {
+                    foreach (Curve piece in split.Concat(logical)) piece.Dispose();
                     throw new ArgumentException("曲线包含过短的线段。");
                 }
                 if (logical.Count > 0 && logical[logical.Count - 1].PointAtEnd.DistanceTo(part.PointAtStart) > tolerance)
                 {
+                    foreach (Curve piece in split.Concat(logical)) piece.Dispose();
                     throw new ArgumentException("曲线分段不连续。");
                 }
                 // Merging needs both pieces linear, tangents parallel within 1e-10 rad, and ends
