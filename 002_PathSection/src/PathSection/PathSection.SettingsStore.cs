@@ -62,22 +62,31 @@ namespace PathSection
         internal static void Save(ModelOptions options)
         {
             Remember(options);
-            Directory.CreateDirectory(Path.GetDirectoryName(FileName));
             var document = new XElement("PathSectionSettings", new XAttribute("version", "1"),
                 new XElement("AuxiliaryCuts", options.AuxiliaryCuts),
                 new XElement("AutomaticDirection", options.AutomaticDirection),
                 new XElement("FlipSide", options.FlipSide),
                 new XElement("JoinOutput", options.JoinOutput), new XElement("HeightAxis", options.HeightAxis), new XElement("Elevation", options.Elevation.ToString("R", CultureInfo.InvariantCulture)),
                 new XElement("OffsetX", options.OffsetX.ToString("R", CultureInfo.InvariantCulture)), new XElement("OffsetY", options.OffsetY.ToString("R", CultureInfo.InvariantCulture)));
-            string temporary = FileName + ".tmp";
             document.Add(new XElement("AssociationMaxError", options.AssociationMaxError.ToString("R", CultureInfo.InvariantCulture)));
+            Write(FileName, document);
+        }
+
+        /// <summary>
+        /// Saves an XML file in place; the command preferences beside the settings file are written
+        /// through it too.
+        /// </summary>
+        internal static void Write(string file, XElement document)
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(file));
+            string temporary = file + ".tmp";
             try
             {
                 // Writing a temporary file and then replacing or moving it means a failed write
                 // leaves the previous settings file whole.
                 document.Save(temporary);
-                if (File.Exists(FileName)) File.Replace(temporary, FileName, null);
-                else File.Move(temporary, FileName);
+                if (File.Exists(file)) File.Replace(temporary, file, null);
+                else File.Move(temporary, file);
             }
             finally
             {

@@ -41,24 +41,10 @@ namespace Syronix.Settings
         }
 
         /// <summary>
-        /// Writes a temporary file first and then replaces the old one, so a failed write leaves
-        /// the previous preferences whole.
+        /// Written the way the LPSW settings are, so a failed write leaves the previous
+        /// preferences whole.
         /// </summary>
-        internal static void Write(string name, XElement document)
-        {
-            var file = PathOf(name);
-            Directory.CreateDirectory(Path.GetDirectoryName(file));
-            var temporary = file + ".tmp";
-            try
-            {
-                document.Save(temporary);
-                if (File.Exists(file)) File.Replace(temporary, file, null);
-                else File.Move(temporary, file);
-            }
-            finally
-            {
-                if (File.Exists(temporary)) File.Delete(temporary);
-            }
-        }
+        internal static void Write(string name, XElement document) =>
+            PathSection.SettingsStore.Write(PathOf(name), document);
     }
 }
