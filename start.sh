@@ -12,5 +12,5 @@ service=$!
 trap 'kill $service 2>/dev/null; rm -f "$address"' EXIT
 until [ -s "$address" ]; do sleep 0.1; done
 export PATHSECTION_MEMBER_ENDPOINT=$(head -n 1 "$address")
-host=(mono "$here/stubs/RhinoHost/bin/Debug/net48/RhinoHost.exe" "$here/002_PathSection/bin/Debug/net48/PathSection.dll" "$document")
+host=(mono "$here/stubs/RhinoHost/bin/Debug/net48/RhinoHost.exe" "$here/PathSection/bin/Debug/net48/PathSection.dll" "$document")
 if [ -n "${DISPLAY:-}" ]; then "${host[@]}"; else xvfb-run -a "${host[@]}"; fi
