@@ -31,7 +31,7 @@ namespace CadCore.Contracts
             XElement r;
             // Nothing is read from a DTD or external entity, and documents longer than 131072
             // characters stop the reader, which throws instead of calling Fail.
-            using (StringReader sr = new StringReader(text)) using (XmlReader rd = XmlReader.Create(sr, new XmlReaderSettings { DtdProcessing = DtdProcessing.Prohibit, XmlResolver = null, MaxCharactersInDocument = 131072, MaxCharactersFromEntities = 0 })) r = XDocument.Load(rd).Root;
+            using (StringReader sr = new StringReader(text)) using (XmlReader rd = XmlReader.Create(sr, new XmlReaderSettings { DtdProcessing = DtdProcessing.Prohibit, XmlResolver = null, MaxCharactersInDocument = CustomConfigurationCatalog.MaxFileBytes, MaxCharactersFromEntities = 0 })) r = XDocument.Load(rd).Root;
             if (r == null) Fail();
             EnsureNoText(r);
             if (key == "cfg_panel_appearance") { ValidateAppearance(r); return; }
@@ -60,15 +60,16 @@ namespace CadCore.Contracts
                 Children(r, "thickness reverseSlotWidth batchReadDimensions autoCornerHoles top bottom left right", "longWrapShort batchGap batchFormedLines cornerGap primaryReduction", true);
                 Number(r, "cornerGap");
                 Number(r, "primaryReduction");
-                // Nesting was allowed for the whole root at line 56 only so the four edge elements
-                // could hold children; any other field with child elements is rejected here.
+                // Nesting was allowed for the whole root by the Children call above only so the
+                // four edge elements could hold children; any other field with child elements is
+                // rejected here.
                 if (r.Elements().Any(field => field.HasElements && !Split("top bottom left right").Contains(field.Name.LocalName))) Fail();
                 Number(r, "thickness", 0, 1000000000, true); Number(r, "reverseSlotWidth", 0, 1000000000, true);
                 foreach (string n in Split("batchReadDimensions autoCornerHoles longWrapShort batchFormedLines")) Bool(r, n);
                 Number(r, "batchGap"); bool reliefEdge = false;
                 // Each of the four edges must be a single element with enabled, width and slot. At
-                // least one edge must have enabled set to exactly "true", or line 64 rejects the
-                // document.
+                // least one edge must have enabled set to exactly "true", or the check after the
+                // loop rejects the document.
                 foreach (string n in Split("top bottom left right")) { XElement f = r.Element(n); Attributes(f); Children(f, "enabled width slot", ""); Bool(f, "enabled"); Bool(f, "slot"); Number(f, "width", 0, 1000000000, true); reliefEdge |= f.Element("enabled").Value == "true"; }
                 if (!reliefEdge) Fail();
             }
