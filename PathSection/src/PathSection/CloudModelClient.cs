@@ -3,7 +3,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using CadCore.Contracts;
-using bs=PathSection.Geometry;
+using PathSection.Geometry;
 using Rhino;
 using Rhino.Geometry;
 
@@ -15,7 +15,7 @@ namespace PathSection
     /// </summary>
     internal static class CloudModelClient
     {
-        internal static bs.ModelResult Build(
+        internal static ModelResult Build(
             RhinoDoc document,
             Curve path,
             Curve section,
@@ -30,7 +30,7 @@ namespace PathSection
             return BuildCore(document,path,section,options,tolerance,anchor,guides,first,second,scripted,null);
         }
 
-        internal static bs.ModelResult Build(
+        internal static ModelResult Build(
             RhinoDoc document,
             Curve path,
             Curve section,
@@ -46,7 +46,7 @@ namespace PathSection
             return BuildCore(document,path,section,options,tolerance,anchor,guides,first,second,scripted,variableSections);
         }
 
-        private static bs.ModelResult BuildCore(
+        private static ModelResult BuildCore(
             RhinoDoc document,
             Curve path,
             Curve section,
@@ -98,7 +98,7 @@ namespace PathSection
             string owner=null;
             // The service call runs off the UI thread through Wait, so Esc can cancel it; owner is
             // captured from inside the background delegate.
-            bs.ModelResult model=Wait(document,delegate(CancellationToken token)
+            ModelResult model=Wait(document,delegate(CancellationToken token)
             {
                 (LpswPlan Plan,string Owner) plan=MemberAccountClient.Calculate(request,token);
                 owner=plan.Owner;
@@ -147,7 +147,7 @@ namespace PathSection
         /// Revalidates the stored request against the current account and
         /// document before writing.
         /// </summary>
-        internal static void ValidateForWrite(RhinoDoc document,bs.ModelResult model)
+        internal static void ValidateForWrite(RhinoDoc document,ModelResult model)
         {
             // A model is written only for the same document and account it was built under, and
             // only if it has a stored request.
@@ -157,7 +157,7 @@ namespace PathSection
             LpswInput request=MemberAccountClient.Json().Deserialize<LpswInput>(model.ValidationInput);
             // The stored request is sent again to confirm the service still reports the same owner
             // at write time.
-            string owner=Wait(document,t=>MemberAccountClient.Calculate(request,t).Item2,model.Scripted);
+            string owner=Wait(document,t=>MemberAccountClient.Calculate(request,t).Owner,model.Scripted);
             if(owner!=model.AccountOwner||MemberAccountClient.CurrentOwner!=owner)
                 throw new InvalidOperationException("账号状态已变化，本次未写入。");
         }

@@ -92,21 +92,21 @@ namespace PathSection
                 token =>
                 {
                     var response = MemberAccountClient.Calculate(input, token);
-                    owner = response.Item2;
+                    owner = response.Owner;
                     token.ThrowIfCancellationRequested();
                     // A response that is not a transition plan, or that has fewer sections than
                     // were sent, fails outright instead of producing an approximate panel.
-                    if (response.Item1?.Mode != "transition"
-                        || response.Item1.Stage != "plan"
-                        || response.Item1.Transition?.Sections == null
-                        || response.Item1.Transition.Sections.Length
+                    if (response.Plan?.Mode != "transition"
+                        || response.Plan.Stage != "plan"
+                        || response.Plan.Transition?.Sections == null
+                        || response.Plan.Transition.Sections.Length
                            < profiles.Length)
                     {
                         throw new InvalidOperationException(
                             "当前计算版本不支持多剖面渐变板，请更新配套程序。");
                     }
                     ModelResult mesh = NativeModelAdapter.Construct(
-                        response.Item1, null);
+                        response.Plan, null);
                     // If cancellation arrived while the mesh was being built, the mesh is released
                     // here because the caller never receives it.
                     if (token.IsCancellationRequested)

@@ -154,10 +154,8 @@ namespace PathSection
             Original.Reverse(); Rail.Reverse();
             // Reversing the direction swaps the ends, so the helpers and their end-span flags are
             // exchanged to stay matched to the start and end.
-            Curve first = Second, second = First;
-            First = first; Second = second;
-            bool first2 = lastSpanIsHelper, last = firstSpanIsHelper;
-            firstSpanIsHelper = first2; lastSpanIsHelper = last;
+            (First, Second) = (Second, First);
+            (firstSpanIsHelper, lastSpanIsHelper) = (lastSpanIsHelper, firstSpanIsHelper);
         }
 
         internal Curve FixedPath(bool cuts)
@@ -199,8 +197,7 @@ namespace PathSection
 
         internal bool TryIndependentLimits(out string message)
         {
-            bool probe;
-            return TryIndependentLimits(out message, out probe);
+            return TryIndependentLimits(out message, out _);
         }
 
         bool TryIndependentLimits(out string message, out bool connected)

@@ -105,7 +105,7 @@ namespace PathSection
                 Point3d point = start ? curve.PointAtStart : curve.PointAtEnd;
                 // At the start, the reversed start tangent points outward, so `distance` is
                 // measured away from the curve at both ends.
-                Vector3d direction = start ? (Vector3d)(-curve.TangentAtStart) : (Vector3d)curve.TangentAtEnd;
+                Vector3d direction = start ? -curve.TangentAtStart : curve.TangentAtEnd;
                 double speed = plane.Normal * direction;
                 if (Math.Abs(speed) < 1e-10) throw new ArgumentException("自由曲线端部与首尾辅助线平行，无法裁齐。");
                 // This is the distance along the tangent to the plane. Example: the point is 2
@@ -155,7 +155,7 @@ namespace PathSection
             double t = -plane.DistanceTo(curve.PointAtStart) / s;
             if (start ? t > 0 : t < 1) throw new ArgumentException("首尾辅助线未包围对应边界，请检查端部线位置。");
             Point3d intersection = curve.PointAtStart + t * d0;
-            return start ? (Curve)new LineCurve(intersection, curve.PointAtEnd) : new LineCurve(curve.PointAtStart, intersection);
+            return start ? new LineCurve(intersection, curve.PointAtEnd) : new LineCurve(curve.PointAtStart, intersection);
         }
 
         /// <summary>
@@ -771,8 +771,8 @@ namespace PathSection
                                 // extension added.
                                 if (IsRadialSector(rail, ToPlane(s.StartCut), ToPlane(s.EndCut), plan.Tolerance))
                                 {
-                                    rail.TryGetArc(out Arc arc2);
-                                    profile.Transform(Transform.Rotation(s.ExtendBefore / arc2.Radius, arc2.Plane.Normal, arc2.Center));
+                                    rail.TryGetArc(out Arc arc);
+                                    profile.Transform(Transform.Rotation(s.ExtendBefore / arc.Radius, arc.Plane.Normal, arc.Center));
                                     faces.AddRange(RadialSectorFaces(rail, profile, plan.Tolerance, owned)); continue;
                                 }
                                 var brep = Sweep(extended, profile, plan.Tolerance);

@@ -8,7 +8,6 @@ using Rhino.DocObjects;
 using Rhino.Commands;
 using Rhino.Input;
 using Rhino.Input.Custom;
-using RhinoCommon = global::Rhino;
 
 namespace PathSection
 {

@@ -55,9 +55,9 @@ namespace PathSection
             go.SubObjectSelect = false;
             go.EnablePreSelect(false, true);
             OptionToggle reverse = new OptionToggle(false, Text("AsDrawn", "原曲线方向"), Text("Reversed", "反向"));
-            int reverseOption = go.AddOptionToggle(Text("Reverse", "路径方向"), ref reverse);
+            go.AddOptionToggle(Text("Reverse", "路径方向"), ref reverse);
             OptionToggle cuts = new OptionToggle(options.AuxiliaryCuts, Text("FullPath", "整条路径"), Text("AutoLimits", "识别首尾辅助线"));
-            int cutOption = go.AddOptionToggle(Text("EndCuts", "首尾裁切"), ref cuts);
+            go.AddOptionToggle(Text("EndCuts", "首尾裁切"), ref cuts);
             GetResult result;
             // Toggles re-prompt; the cut setting is read after each round so selection uses the
             // latest value.

@@ -268,13 +268,13 @@ namespace Syronix.Commands
             // negative entries are rejected by the option.
             var longOption = new OptionDouble(longCut, double.Epsilon, double.MaxValue);
             var shortOption = new OptionDouble(shortCut, double.Epsilon, double.MaxValue);
-            var origin = new OptionToggle(keepOriginal, new LocalizeStringPair("Delete", "删除"), new LocalizeStringPair("Keep", "保留"));
+            var originalOption = new OptionToggle(keepOriginal, new LocalizeStringPair("Delete", "删除"), new LocalizeStringPair("Keep", "保留"));
             using var get = new GetOption();
             get.SetCommandPrompt("开缺口：设置参数，回车开始选择曲面");
             get.AcceptNothing(true);
             get.AddOptionDouble(new LocalizeStringPair("LongCut", "长边扣除"), ref longOption, "输入长边扣除尺寸");
             get.AddOptionDouble(new LocalizeStringPair("ShortCut", "短边扣除"), ref shortOption, "输入短边扣除尺寸");
-            get.AddOptionToggle(new LocalizeStringPair("Original", "原面"), ref origin);
+            get.AddOptionToggle(new LocalizeStringPair("Original", "原面"), ref originalOption);
             while (true)
             {
                 var result = get.Get();
@@ -283,7 +283,7 @@ namespace Syronix.Commands
                 if (result != GetResult.Option && result != GetResult.Nothing) return get.CommandResult();
                 longCut = longOption.CurrentValue;
                 shortCut = shortOption.CurrentValue;
-                keepOriginal = origin.CurrentValue;
+                keepOriginal = originalOption.CurrentValue;
                 // Values are saved after every option change, so settings persist even if the user
                 // later cancels the surface pick.
                 KhkPreferences.Save(longCut, shortCut, keepOriginal);
@@ -313,10 +313,10 @@ namespace Syronix.Commands
             }
 
             /// <summary>
-            /// Hides the base Dispose so using-blocks disable the conduit and redraw, removing the
-            /// highlight from the viewport.
+            /// Lets using-blocks disable the conduit and redraw, removing the highlight from the
+            /// viewport.
             /// </summary>
-            public new void Dispose()
+            public void Dispose()
             {
                 Enabled = false;
                 RhinoDoc.ActiveDoc?.Views.Redraw();
