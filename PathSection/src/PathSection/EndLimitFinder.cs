@@ -32,31 +32,31 @@ internal static class EndLimitFinder
         // The automatic check rejects paths whose end spans continue tangentially, so a plain bent
         // path does not count as carrying its own limits.
         bool strictGeometry = TryGetPathEnds(path, document.ModelAbsoluteTolerance,
-            out Curve? _geometryRail, out Curve? geometryFirst,
+            out Curve? geometryRail, out Curve? geometryFirst,
             out Curve? geometrySecond, automatic: true);
         // The geometry outputs are disposed on every exit; only the callback sees them, so it must
         // duplicate anything it keeps.
-        using (_geometryRail)
+        using (geometryRail)
         using (geometryFirst)
         using (geometrySecond)
         {
-        bool found = TryFind(document, path, excluded, out Curve? found1,
-            out Curve? found2, out _, out string reason, out bool candidatesFound);
+        bool found = TryFind(document, path, excluded, out Curve? foundFirst,
+            out Curve? foundSecond, out _, out string reason, out _);
         if (strictGeometry && found)
         {
             // The found lines are owned here, so they are released before throwing.
-            found1?.Dispose();
-            found2?.Dispose();
+            foundFirst?.Dispose();
+            foundSecond?.Dispose();
             throw new ArgumentException("首末段和外接线均可能是辅助线，请明确首末段或整条路径的角色。");
         }
         if (found)
         {
-            using (found1)
-            using (found2)
+            using (foundFirst)
+            using (foundSecond)
             {
-                resolvedLimits?.Invoke(found1!, found2!);
+                resolvedLimits?.Invoke(foundFirst!, foundSecond!);
                 // Found lines are separate from the path, so they are joined on as end spans.
-                return WithLimits(path, found1!, found2!);
+                return WithLimits(path, foundFirst!, foundSecond!);
             }
         }
         if (strictGeometry)

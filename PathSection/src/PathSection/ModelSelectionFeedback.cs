@@ -189,19 +189,19 @@ namespace PathSection
             EndLimitFinder.TryGetPathEnds(
                 path,
                 doc.ModelAbsoluteTolerance,
-                out var pathStart,
-                out var pathEnd,
-                out var embeddedLimits,
+                out var rail,
+                out var embeddedFirst,
+                out var embeddedSecond,
                 true);
-            using (pathStart)
-            using (pathEnd)
-            using (embeddedLimits)
+            using (rail)
+            using (embeddedFirst)
+            using (embeddedSecond)
             {
                 if (TryAutomaticEndLimits(
                     doc,
-                    pathStart ?? path,
-                    pathEnd,
-                    embeddedLimits,
+                    rail ?? path,
+                    embeddedFirst,
+                    embeddedSecond,
                     excluded,
                     highlight,
                     out var automaticFirst,

@@ -249,15 +249,15 @@ namespace PathSection
                         getPath.GeometryFilter = ObjectType.Curve;
 			            getPath.SubObjectSelect = false;
                         getPath.EnablePreSelect(false, true);
-                        OptionToggle fullPath = new OptionToggle(options.AuxiliaryCuts, Text("WholePath", "整条路径"), Text("Auxiliary", "首尾辅助线"));
-                        getPath.AddOptionToggle(Text("Cuts", "裁切方式"), ref fullPath);
+                        OptionToggle cuts = new OptionToggle(options.AuxiliaryCuts, Text("WholePath", "整条路径"), Text("Auxiliary", "首尾辅助线"));
+                        getPath.AddOptionToggle(Text("Cuts", "裁切方式"), ref cuts);
                         GetResult pathResult;
                         do
                         {
                             // Loops while the user toggles the cut option, so the toggle value is
                             // read back before every retry.
                             pathResult = getPath.GetMultiple(1, 0);
-                            options.AuxiliaryCuts = fullPath.CurrentValue;
+                            options.AuxiliaryCuts = cuts.CurrentValue;
                         }
                         while (pathResult == GetResult.Option);
                         if (pathResult != GetResult.Object)

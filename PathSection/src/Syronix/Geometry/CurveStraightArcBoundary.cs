@@ -55,14 +55,14 @@ namespace Syronix.Geometry
             // seam-shifted search is skipped.
             if (curve.IsClosed && !curve.TryGetArc(out _, tolerance))
             {
-                using (var skeleton = curve.DuplicateCurve())
+                using (var shifted = curve.DuplicateCurve())
                 {
                     // Moving the seam to half the length makes the original seam an interior
                     // point. A boundary sitting at the start or end can then be found there.
                     if (curve.NormalizedLengthParameter(0.5, out double seamParameter) &&
-                        skeleton.ChangeClosedCurveSeam(seamParameter))
+                        shifted.ChangeClosedCurveSeam(seamParameter))
                     {
-                        foreach (var candidate in FindOpen(skeleton,
+                        foreach (var candidate in FindOpen(shifted,
                                                            tolerance,
                                                            angleTolerance,
                                                            cancel,
@@ -71,9 +71,9 @@ namespace Syronix.Geometry
                             // Results from the copy are mapped back by closest point, because the
                             // copy's parameters differ from the original curve's. A candidate is
                             // dropped if any of its three points fails to map.
-                            if (curve.ClosestPoint(skeleton.PointAt(candidate.Parameter), out double mapped) &&
-                                curve.ClosestPoint(skeleton.PointAt(candidate.SearchInterval.T0), out double lower) &&
-                                curve.ClosestPoint(skeleton.PointAt(candidate.SearchInterval.T1), out double upper))
+                            if (curve.ClosestPoint(shifted.PointAt(candidate.Parameter), out double mapped) &&
+                                curve.ClosestPoint(shifted.PointAt(candidate.SearchInterval.T0), out double lower) &&
+                                curve.ClosestPoint(shifted.PointAt(candidate.SearchInterval.T1), out double upper))
                             {
                                 // When the mapped lower end lies past the upper end, the search
                                 // range crossed the original seam. Only the side that holds the

@@ -418,14 +418,14 @@ namespace Syronix.Geometry
                     var arcArcError = Math.Max(
                         firstPoint.DistanceTo(secondPoint),
                         curve.PointAt(arcArcParameter).DistanceTo(pairCandidate));
-                    for (var index2 = spanStart; index2 <= spanEnd; index2++)
+                    for (var sample = spanStart; sample <= spanEnd; sample++)
                     {
                         // Require every sample in the gap to lie close
                         // to one of the two hypothesized circles.
                         arcArcError = Math.Max(
                             arcArcError,
-                            Math.Min(points[index2].DistanceTo(first.ClosestPoint(points[index2])),
-                                     points[index2].DistanceTo(second.ClosestPoint(points[index2]))));
+                            Math.Min(points[sample].DistanceTo(first.ClosestPoint(points[sample])),
+                                     points[sample].DistanceTo(second.ClosestPoint(points[sample]))));
                     }
                     diagnostic?.Invoke($"ARC-ARC t={arcArcParameter:R} point={pairCandidate} gap={interval} error={arcArcError:R} allowance={pairAllowance:R}");
                     if (arcArcError <= pairAllowance)
@@ -492,12 +492,12 @@ namespace Syronix.Geometry
                 // minus the radius.
                 var transitionError = Math.Abs(
                     arcSupport.Circle.Center.DistanceTo(touch) - arcSupport.Circle.Radius);
-                for (var index2 = spanStart; index2 <= spanEnd; index2++)
+                for (var sample = spanStart; sample <= spanEnd; sample++)
                 {
                     transitionError = Math.Max(
                         transitionError,
-                        Math.Min(lineSupport.Line.DistanceTo(points[index2], false),
-                                 points[index2].DistanceTo(arcSupport.Circle.ClosestPoint(points[index2]))));
+                        Math.Min(lineSupport.Line.DistanceTo(points[sample], false),
+                                 points[sample].DistanceTo(arcSupport.Circle.ClosestPoint(points[sample]))));
                 }
                 transitionError = Math.Max(
                     transitionError,

@@ -83,10 +83,10 @@ namespace Syronix.Geometry {
                                     // The trims run anchor to hit, then hit to anchor, so the
                                     // joined cut goes from the long anchor through the inner
                                     // corner to the short anchor.
-                                    using (Curve tail = TrimDirected(firstOffset, firstAnchorParameter, hit.ParameterA))
-                                    using (Curve tail2 = TrimDirected(secondOffset, hit.ParameterB, secondAnchorParameter)) {
-                                        if (tail == null || tail2 == null) continue;
-                                        Curve[] segments = Curve.JoinCurves(new[] { tail, tail2 }, tolerance * 2, true);
+                                    using (Curve toCorner = TrimDirected(firstOffset, firstAnchorParameter, hit.ParameterA))
+                                    using (Curve fromCorner = TrimDirected(secondOffset, hit.ParameterB, secondAnchorParameter)) {
+                                        if (toCorner == null || fromCorner == null) continue;
+                                        Curve[] segments = Curve.JoinCurves(new[] { toCorner, fromCorner }, tolerance * 2, true);
                                         try {
                                             // Only a single open curve can act as the notch cut;
                                             // gaps or a closed loop are skipped.

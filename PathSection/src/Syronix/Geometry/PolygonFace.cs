@@ -54,18 +54,18 @@ namespace Syronix.Geometry
                         throw new InvalidOperationException("曲面没有完整的外边界。");
 
                     // Tangent discontinuities along the outer loop mark the corners.
-                    var params_ = new List<double> { loop.Domain.T0 };
+                    var parameters = new List<double> { loop.Domain.T0 };
                     for (double start = loop.Domain.T0;
                          loop.GetNextDiscontinuity(Continuity.G1_continuous, start, loop.Domain.T1, out double next)
                          && next > start && next < loop.Domain.T1;
                          start = next)
-                        params_.Add(next);
+                        parameters.Add(next);
 
                     // A loop with no discontinuity before T1 is a single smooth curve and gives no
                     // corners to split at.
-                    if (params_.Count == 1)
+                    if (parameters.Count == 1)
                         throw new InvalidOperationException("曲面的外边界没有可识别的角。");
-                    sides.AddRange(loop.Split(params_) ?? throw new InvalidOperationException("无法分解曲面边界。"));
+                    sides.AddRange(loop.Split(parameters) ?? throw new InvalidOperationException("无法分解曲面边界。"));
 
                     // The loop's seam is not a corner when the last and first sides meet smoothly.
                     if (sides.Count > 1 && SmoothJunction(sides[sides.Count - 1], sides[0], tolerance, angleTolerance))
