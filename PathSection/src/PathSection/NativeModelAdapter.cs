@@ -830,7 +830,7 @@ namespace PathSection
                         using (var events = Intersection.CurveCurve(whole[pair[0]], whole[pair[1]], plan.Tolerance, plan.Tolerance))
                             if (events != null && events.Count > 0) throw new InvalidOperationException("主视图边界或折边在三维中相交，请检查控制线。");
                     }
-                    Rhino.Geometry.Curve[] profileFunctions = null;
+                    Curve[] profileFunctions = null;
                     if (plan.VariableWorkflowVersion >= 2)
                     {
                         // From workflow version 2 on, each strip between neighbouring borders
@@ -961,7 +961,7 @@ namespace PathSection
                     if (!rail.NormalizedLengthParameter(entry.Position, out var t)) throw new InvalidOperationException("渐变剖面站位无法定位。");
                     parameters.Add(t); profiles.Add(profile);
                 }
-                var sweeper = new Rhino.Geometry.SweepOneRail { SweepTolerance = plan.Tolerance, AngleToleranceRadians = 1.0e-3, GlobalShapeBlending = true, MiterType = 1, ClosedSweep = false };
+                var sweeper = new SweepOneRail { SweepTolerance = plan.Tolerance, AngleToleranceRadians = 1.0e-3, GlobalShapeBlending = true, MiterType = 1, ClosedSweep = false };
                 sweeper.SetToRoadlikeTop();
                 var breps = new List<Brep>();
                 // Each band between consecutive stations is built on its own. Sections must be in
@@ -1001,9 +1001,8 @@ namespace PathSection
                         breps.AddRange(swept);
                     }
                 }
-                var joinedSource = breps.ToArray();
-                if (joinedSource.Any(b => !b.IsValid || !b.IsManifold)) throw new InvalidOperationException("渐变板生成了无效曲面。");
-                var output = Join(joinedSource.ToList(), plan.Tolerance, "渐变板无法连接为一个多重曲面，请检查转角与剖面。");
+                if (breps.Any(b => !b.IsValid || !b.IsManifold)) throw new InvalidOperationException("渐变板生成了无效曲面。");
+                var output = Join(breps, plan.Tolerance, "渐变板无法连接为一个多重曲面，请检查转角与剖面。");
                 owned.Add(output);
                 // Faces with kinks beyond 0.001 rad are split, and the body is checked again after
                 // that.
@@ -1693,7 +1692,7 @@ namespace PathSection
                         }
                         if (result.Count == 0 || result.Any(face => !face.IsValid || !face.IsManifold))
                             throw new InvalidOperationException($"第 {number} 个圆弧剖面无法沿自由曲线生成连续曲面。");
-                        var refinements = new List<(double, double)>();
+                        var refinements = new List<(double T, double V)>();
                         foreach (double t in parameters.Zip(parameters.Skip(1), (x, y) => new[] { x + (y - x) * .25, (x + y) * .5, x + (y - x) * .75 }).SelectMany(v => v))
                         {
                             double v = Patch(t); RequireWidth(t, v);
@@ -1711,7 +1710,7 @@ namespace PathSection
                             var done = result; result = null; return done;
                         }
                         foreach (var item in result) item.Dispose();
-                        result = null; foreach (var item in refinements) knots[item.Item1] = item.Item2;
+                        result = null; foreach (var item in refinements) knots[item.T] = item.V;
                         // Refinement stops after 8 passes or once more than 256 spans are needed.
                         // Either way the budget error below is thrown.
                         if (knots.Count > maximumSpans + 1) break;
