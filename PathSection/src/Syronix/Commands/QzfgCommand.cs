@@ -34,7 +34,7 @@ namespace Syronix.Commands
         protected override Result RunCommand(RhinoDoc doc, RunMode mode)
         {
             bool cancelled = false;
-            EventHandler cancelHandler = (_s, _e) => cancelled = true;
+            EventHandler cancelHandler = (_, _) => cancelled = true;
             RhinoApp.EscapeKeyPressed += cancelHandler;
 
             void CheckCancelled()
