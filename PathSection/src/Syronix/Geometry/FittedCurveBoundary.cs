@@ -131,18 +131,18 @@ namespace Syronix.Geometry
                     }
                     if (support == null) continue;
 
-                    var expanded = true;
+                    var extendedStart = true;
                     var extendedEnd = true;
                     // Grows the support one sample at a time at either end while the fit still
                     // holds. The loop ends only when neither end can grow.
-                    while (expanded || extendedEnd)
+                    while (extendedStart || extendedEnd)
                     {
-                        expanded = support.Start > 0;
-                        if (expanded)
+                        extendedStart = support.Start > 0;
+                        if (extendedStart)
                         {
                             var extended = Fit(support.Start - 1, support.End, line);
                             if (extended != null) support = extended;
-                            else expanded = false;
+                            else extendedStart = false;
                         }
                         extendedEnd = support.End + 1 < points.Length;
                         if (extendedEnd)
@@ -151,7 +151,7 @@ namespace Syronix.Geometry
                             if (extended != null) support = extended;
                             else extendedEnd = false;
                         }
-                        if (!expanded && !extendedEnd) break;
+                        if (!extendedStart && !extendedEnd) break;
                         cancel?.Invoke();
                     }
                     supports.Add(support);

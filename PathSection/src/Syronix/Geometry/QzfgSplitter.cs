@@ -386,7 +386,7 @@ namespace Syronix.Geometry
             {
                 if (!c.IsLinear(tolerance)) continue;
                 if (Math.Abs(c.TangentAt(c.Domain.Mid) * candidate.Transverse) <
-                    Math.Cos(Math.Max(1e-5, Math.Min(angleTolerance, 0.03490658503988659))))
+                    Math.Cos(Math.Max(1e-5, Math.Min(angleTolerance, 2.0 * Math.PI / 180.0))))
                     continue;
                 if (OnCurve(c, candidate.Point, tolerance * 2.0)) return true;
                 // Only inferred boundaries get the extra search-interval test, because their
