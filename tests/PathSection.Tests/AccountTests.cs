@@ -135,14 +135,15 @@ namespace PathSection.Tests
             {
                 using (var form = new MemberAccountForm())
                 {
-                    form.Show();
                     var controls = All(form).ToList();
                     var status = controls.OfType<Label>().Single(l => l.AccessibleName == "会员状态");
                     var account = controls.OfType<TextBox>().Single(t => t.AccessibleName == "会员账号");
                     var password = controls.OfType<TextBox>().Single(t => t.AccessibleName == "会员密码");
                     var login = controls.OfType<Button>().First(b => b.Text == "登录");
                     var register = controls.OfType<Button>().First(b => b.Text == "注册");
+                    // Checked before Show, which may already pump the first read to its end.
                     Assert.False(login.Enabled);
+                    form.Show();
                     Harness.PumpUntil(() => status.Text == "请输入会员账号和密码。");
                     Assert.True(login.Enabled && account.Visible);
 
